@@ -18,6 +18,8 @@ using System.ComponentModel;
 
 namespace OBDAFEN.PubVarFuncs
 {
+    public enum TextAlign { Left, Center, Right }
+
     public class vmTcpIpNotifyEventArgs : EventArgs
     {
         public enum MsgType { RecvData, SentData, Error, Except };
