@@ -147,7 +147,7 @@ namespace OBDAFEN.PubVarFuncs
             byte[] array2 = new byte[array.Length];
             for (int i = 0; i < array.Length; i++)
             {
-                if (!Regex.IsMatch(array[i], "[A-Fa-f0-9]{2}"))
+                if (!Regex.IsMatch(array[i], @"^[A-Fa-f0-9]{2}\z"))
                 {
                     return "";
                 }
@@ -238,7 +238,7 @@ namespace OBDAFEN.PubVarFuncs
                 }
                 else
                 {
-                    text += " FFFF";
+                    text += " FFFFFFFF";
                 }
             }
             return (!(text == "")) ? text.Substring(1) : "";
@@ -260,6 +260,10 @@ namespace OBDAFEN.PubVarFuncs
             catch
             {
                 return false;
+            }
+            finally
+            {
+                ping.Dispose();
             }
         }
 
@@ -553,6 +557,7 @@ namespace OBDAFEN.PubVarFuncs
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                return false;
             }
             return true;
         }

@@ -37,7 +37,7 @@ namespace OBDAFEN.PubVarFuncs.Tests
             Assert.Equal("000A 00FF", vmPubVarFuncs.Int16ToHexString("10,255"));
             Assert.Equal("000A FFFF", vmPubVarFuncs.Int16ToHexString("10,x"));
             Assert.Equal("0000000A 000000FF", vmPubVarFuncs.Int32ToHexString("10,255"));
-            Assert.Equal("0000000A FFFF", vmPubVarFuncs.Int32ToHexString("10,x"));
+            Assert.Equal("0000000A FFFFFFFF", vmPubVarFuncs.Int32ToHexString("10,x"));
         }
 
         [Fact]
@@ -65,6 +65,7 @@ namespace OBDAFEN.PubVarFuncs.Tests
             Assert.Equal("4F4244", vmPubVarFuncs.BytesToHexString(new byte[] { 0x4F, 0x42, 0x44 }, false));
             Assert.Equal("OBD", vmPubVarFuncs.HexStringToString("4F 42 44"));
             Assert.Equal("", vmPubVarFuncs.HexStringToString("4F ZZ 44"));
+            Assert.Equal("", vmPubVarFuncs.HexStringToString("4F4 42"));
         }
 
         [Fact]
