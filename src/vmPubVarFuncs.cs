@@ -44,15 +44,14 @@ namespace OBDAFEN.PubVarFuncs
             {
             ','
             });
-            string[] array3 = array2;
-            for (int i = 0; i < array3.Length; i++)
+            for (int i = 0; i < array2.Length; i++)
             {
-                var stringValue = new { s   = array3[i] };
-                if (!array.Contains(stringValue.s))
+                string name = array2[i];
+                if (!array.Contains(name))
                 {
                     return null;
                 }
-                list.Add((TextAlign)(dctAlignment.Where((x) => x.Key == stringValue.s).Select((s) => s.Value).Single<TextAlign>()));
+                list.Add(dctAlignment.Where((x) => x.Key == name).Select((s) => s.Value).Single<TextAlign>());
             }
             return list.ToArray();
         }
@@ -91,21 +90,21 @@ namespace OBDAFEN.PubVarFuncs
             {
             ','
             });
-            foreach (string text2 in array)
+            foreach (string value in array)
             {
                 int result;
-                if (int.TryParse(text2, out result))
+                if (int.TryParse(value, out result))
                 {
-                    string text3 = Convert.ToString(result, 16).ToUpper();
-                    if (text3.Length > 4)
+                    string hex = Convert.ToString(result, 16).ToUpper();
+                    if (hex.Length > 4)
                     {
-                        text3 = text3.Substring(0, 4);
+                        hex = hex.Substring(0, 4);
                     }
-                    text = text + " " + text3;
+                    text = text + " " + hex;
                 }
                 else
                 {
-                    text = text + " " + text2;
+                    text = text + " " + value;
                 }
             }
             return (text.Length <= 0) ? text : text.Substring(1);
@@ -125,9 +124,9 @@ namespace OBDAFEN.PubVarFuncs
                 {
                 ','
                 });
-                foreach (string text2 in array)
+                foreach (string value in array)
                 {
-                    text = text + " " + Convert.ToInt32(text2, 16).ToString();
+                    text = text + " " + Convert.ToInt32(value, 16).ToString();
                 }
             }
             catch (Exception ex)
@@ -144,16 +143,16 @@ namespace OBDAFEN.PubVarFuncs
             {
             ' '
             }, StringSplitOptions.RemoveEmptyEntries);
-            byte[] array2 = new byte[array.Length];
+            byte[] bytes = new byte[array.Length];
             for (int i = 0; i < array.Length; i++)
             {
                 if (!Regex.IsMatch(array[i], @"^[A-Fa-f0-9]{2}\z"))
                 {
                     return "";
                 }
-                array2[i] = Convert.ToByte(array[i], 16);
+                bytes[i] = Convert.ToByte(array[i], 16);
             }
-            return Encoding.ASCII.GetString(array2);
+            return Encoding.ASCII.GetString(bytes);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -274,23 +273,23 @@ namespace OBDAFEN.PubVarFuncs
             {
                 return 0;
             }
-            bool flag = false;
+            bool match = false;
             for (int i = 0; i < data.Length - seg.Length + 1; i++)
             {
-                flag = true;
+                match = true;
                 int j = 0;
-                int num = i;
+                int k = i;
                 while (j < seg.Length)
                 {
-                    if (data[num] != seg[j])
+                    if (data[k] != seg[j])
                     {
-                        flag = false;
+                        match = false;
                         break;
                     }
                     j++;
-                    num++;
+                    k++;
                 }
-                if (flag)
+                if (match)
                 {
                     return i;
                 }
@@ -503,14 +502,14 @@ namespace OBDAFEN.PubVarFuncs
             {
                 return true;
             }
-            Control control2 = control;
-            while (control2 != null)
+            Control current = control;
+            while (current != null)
             {
-                if (control2.Site != null && control2.Site.DesignMode)
+                if (current.Site != null && current.Site.DesignMode)
                 {
                     return true;
                 }
-                control2 = control2.Parent;
+                current = current.Parent;
             }
             return false;
         }
