@@ -38,16 +38,16 @@ namespace OBDAFEN.PubVarFuncs
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static TextAlign[] ConvertToTextAligns(string aligns)
         {
-            string[] array = dctAlignment.Keys.ToArray();
+            string[] keys = dctAlignment.Keys.ToArray();
             List<TextAlign> list = new List<TextAlign>();
-            string[] array2 = aligns.Split(new char[1]
+            string[] values = aligns.Split(new char[1]
             {
             ','
             });
-            for (int i = 0; i < array2.Length; i++)
+            for (int i = 0; i < values.Length; i++)
             {
-                string name = array2[i];
-                if (!array.Contains(name))
+                string name = values[i];
+                if (!keys.Contains(name))
                 {
                     return null;
                 }
@@ -448,20 +448,20 @@ namespace OBDAFEN.PubVarFuncs
                 return true;
             }
             string[] manifestResourceNames = Assembly.GetCallingAssembly().GetManifestResourceNames();
-            byte[] array = null;
-            string text = resourceName.ToUpper();
+            byte[] data = null;
+            string upperName = resourceName.ToUpper();
             for (int i = 0; i < manifestResourceNames.Length; i++)
             {
-                if (manifestResourceNames[i].ToUpper().Contains(text))
+                if (manifestResourceNames[i].ToUpper().Contains(upperName))
                 {
                     using (Stream stream = Assembly.GetCallingAssembly().GetManifestResourceStream(manifestResourceNames[i]))
                     {
-                        array = new byte[stream.Length];
-                        stream.Read(array, 0, array.Length);
+                        data = new byte[stream.Length];
+                        stream.Read(data, 0, data.Length);
                     }
                 }
             }
-            if (array == null)
+            if (data == null)
             {
                 return false;
             }
@@ -469,7 +469,7 @@ namespace OBDAFEN.PubVarFuncs
             {
                 using (FileStream fileStream = new FileStream(dstfile, FileMode.Create))
                 {
-                    fileStream.Write(array, 0, array.Length);
+                    fileStream.Write(data, 0, data.Length);
                     fileStream.Flush();
                 }
             }
@@ -482,7 +482,7 @@ namespace OBDAFEN.PubVarFuncs
             {
                 try
                 {
-                    if (File.Exists(dstfile) && new FileInfo(dstfile).Length == array.Length)
+                    if (File.Exists(dstfile) && new FileInfo(dstfile).Length == data.Length)
                     {
                         return true;
                     }
