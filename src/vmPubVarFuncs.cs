@@ -70,7 +70,7 @@ namespace OBDAFEN.PubVarFuncs
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static string HexWord(ushort W)
         {
-            string text = Convert.ToString((int)W, 16);
+            string text = Convert.ToString(W, 16);
             while (text.Length < 4)
             {
                 text = "0" + text;
@@ -213,7 +213,7 @@ namespace OBDAFEN.PubVarFuncs
                     text += " FFFF";
                 }
             }
-            return (!(text == "")) ? text.Substring(1) : "";
+            return (text == "") ? "" : text.Substring(1);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -240,7 +240,7 @@ namespace OBDAFEN.PubVarFuncs
                     text += " FFFFFFFF";
                 }
             }
-            return (!(text == "")) ? text.Substring(1) : "";
+            return (text == "") ? "" : text.Substring(1);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -548,7 +548,7 @@ namespace OBDAFEN.PubVarFuncs
                     foreach (XElement subitem in UiList)
                     {
                         if (!dctUsers.ContainsKey(subitem.Name.LocalName))
-                            dctUsers.Add(subitem.Name.LocalName, subitem.Value.ToString());
+                            dctUsers.Add(subitem.Name.LocalName, subitem.Value);
                     }
                 }
 
@@ -573,7 +573,7 @@ namespace OBDAFEN.PubVarFuncs
             ut.WriteStartElement("Users");
             foreach (KeyValuePair<string, string> kvp in dctUsers)
             {
-                ut.WriteElementString(kvp.Key, kvp.Value.ToString());
+                ut.WriteElementString(kvp.Key, kvp.Value);
             }
             ut.WriteEndElement();
 
