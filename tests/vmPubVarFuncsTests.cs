@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using System.Xml.Linq;
 using OBDAFEN.ActivationControls;
 using Xunit;
+using Xunit.Runner.InProc.SystemConsole;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -14,6 +15,15 @@ namespace OBDAFEN.PubVarFuncs.Tests
 {
     public class vmPubVarFuncsTests
     {
+        // Runs the tests without ConsoleRunner.Run's exit watchdog, whose timer can crash Mono as it shuts down
+        static int Main(string[] args)
+        {
+            using (ConsoleRunner runner = new ConsoleRunner(args))
+            {
+                return runner.EntryPoint().GetAwaiter().GetResult();
+            }
+        }
+
         [Fact]
         public void ConvertToTextAligns_MapsNames_NullForUnknown()
         {
